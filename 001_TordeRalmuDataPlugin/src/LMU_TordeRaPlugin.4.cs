@@ -4,7 +4,6 @@ using MahApps.Metro.Controls;
 using TordeRa.lmuDataPlugin.model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SimHub.Data;
 using SimHub.Plugins;
 using System;
 using System.Collections.Generic;

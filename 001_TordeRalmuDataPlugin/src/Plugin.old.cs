@@ -74,7 +74,7 @@ namespace TordeRa.lmuDataPlugin
         private const string UrlLoadingScreen = "http://localhost:6397/navigation/GetLoadingScreen";
         private const string ApiBaseUrl = "http://localhost:6397/rest/";
 
-        private const string GameName = "LMU";
+        private readonly string GameName = "LMU";
         private const int TimerIntervalMs = 1000;
 
         // ── WEBSOCKET ──────────────────────────────────────────────────────

@@ -1,7 +1,6 @@
 using GameReaderCommon;
 using Newtonsoft.Json;
 using SimHub.Plugins;
-using SimHub.Plugins.OutputPlugins.Dash.GLCDTemplating;
 using SimHub.Plugins.Styles;
 using System;
 using System.Drawing.Imaging;
