@@ -43,7 +43,7 @@ namespace LocalServer
             var app = builder.Build();
             app.UseWebSockets();
             app.Run(context => context.WebSockets.IsWebSocketRequest && context.Request.Path == "/websocket/ui"
-                ? ServeWebSocket(context, folder)
+                ? ServeWebSocket(context, folder, app.Lifetime.ApplicationStopping)
                 : ServeFile(context, folder));
             return app;
         }
@@ -61,11 +61,11 @@ namespace LocalServer
             await context.Response.SendFileAsync(path);
         }
 
-        private static async Task ServeWebSocket(HttpContext context, string folder)
+        private static async Task ServeWebSocket(HttpContext context, string folder, CancellationToken stopping)
         {
             using var socket = await context.WebSockets.AcceptWebSocketAsync();
             var topics = new ConcurrentDictionary<string, bool>();
-            using var stop = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted);
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, stopping);
             var sender = SendTopics(socket, folder, topics, stop.Token);
             var buffer = new byte[8192];
             try

@@ -14,7 +14,10 @@ namespace VroomDash.Core.Update
 {
     public class UpdateManager
     {
-        private const string ManifestUrl = "https://updates.example/files/manifest.json";
+        // The update site; the VROOMDASH_UPDATE_URL environment variable points it elsewhere, such as
+        // a server on this machine.
+        private static string UpdateSiteUrl => Environment.GetEnvironmentVariable("VROOMDASH_UPDATE_URL") ?? "https://updates.example/files/";
+        private static string ManifestUrl => UpdateSiteUrl + "manifest.json";
         private const string VersionsFileName = "VroomDashVersions.json";
 
         private readonly HttpClient _http;
@@ -222,7 +225,7 @@ namespace VroomDash.Core.Update
             }
         }
 
-        private const string PatchNotesUrl = "https://updates.example/files/updates.json";
+        private static string PatchNotesUrl => UpdateSiteUrl + "updates.json";
 
         public async Task FetchPatchNotesAsync()
         {
