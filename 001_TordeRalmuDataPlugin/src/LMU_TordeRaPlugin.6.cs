@@ -40,6 +40,8 @@ namespace TordeRa.lmuDataPlugin
         private readonly List<float> _fuelConsumptions = new List<float>();
         private readonly List<float> _fuelRatioAvg = new List<float>();
         private int _energyCurrentIndex;
+        // Each history keeps its own write position, so the oldest lap is the one replaced.
+        private int _clearEnergyCurrentIndex, _fuelCurrentIndex, _lapTimeCurrentIndex;
         private int _fuelRatioCurrentIndex;
         private float _computedFuelRatioLastLap;
 

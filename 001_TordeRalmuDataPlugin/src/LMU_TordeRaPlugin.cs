@@ -155,12 +155,9 @@ namespace TordeRa.lmuDataPlugin
                             // in the pit feed the clean averages.
                             if (_isLapValid && !_lapInvalidated && !_outFromPitFlag && !_inToPitFlag && _isInPit == 0)
                             {
-                                // The clean-lap lists share _energyCurrentIndex with each other,
-                                // so after the first five entries each call advances the shared
-                                // index again; their write positions depend on that call order.
-                                AddOrUpdateCircularList(_clearEnergyConsumptions, ref _energyCurrentIndex, (float)energy);
-                                AddOrUpdateCircularList(_fuelConsumptions, ref _energyCurrentIndex, _fuelCons);
-                                AddOrUpdateCircularList(_lapTimes, ref _energyCurrentIndex, _lastLapTime);
+                                AddOrUpdateCircularList(_clearEnergyConsumptions, ref _clearEnergyCurrentIndex, (float)energy);
+                                AddOrUpdateCircularList(_fuelConsumptions, ref _fuelCurrentIndex, _fuelCons);
+                                AddOrUpdateCircularList(_lapTimes, ref _lapTimeCurrentIndex, _lastLapTime);
                             }
                         }
                         catch (Exception ex)
