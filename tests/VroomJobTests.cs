@@ -120,7 +120,9 @@ namespace Tests
             string dashTemplates = Path.Combine(AppContext.BaseDirectory, "DashTemplates");
             using var game = new VroomGame();
             var updates = game.Plugin.UpdateManager;
-            SpinWait.SpinUntil(() => updates.ManifestLoaded, TimeSpan.FromSeconds(10));
+            // Init fetches the manifest in the background; its last component comes last.
+            var weather = updates.Components.Single(c => c.Name == "Vroom Weather.simhubdash");
+            Assert.True(SpinWait.SpinUntil(() => weather.RemoteVersion != null, TimeSpan.FromSeconds(10)));
             try
             {
                 Assert.Equal(true, game["Update.VroomDash"]);
@@ -132,7 +134,6 @@ namespace Tests
                 updates.FetchPatchNotesAsync().Wait();
                 Assert.Equal("1.3.0", Assert.Single(updates.PatchNotes).Version);
 
-                var weather = updates.Components.Single(c => c.Name == "Vroom Weather.simhubdash");
                 Assert.True(updates.DownloadComponentAsync(weather).Result);
                 updates.CommitInstalledVersion(weather);
 

@@ -75,7 +75,7 @@ namespace VroomDash.Settings
                 // Entries past index MaxLeds are ignored, and null entries become the transparent
                 // "#00000000".
                 for (int i = 0; i < colors.Count && i <= CarLedConfig.MaxLeds; i++)
-                    config.Colors[i] = colors[i]?.ToString() ?? "#00000000";
+                    config.Colors[i] = colors[i]?.Value<string>() ?? "#00000000";
             }
 
             JArray ledRpm = json["ledRpm"] as JArray;
