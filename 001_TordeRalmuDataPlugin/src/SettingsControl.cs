@@ -23,7 +23,7 @@ namespace TordeRa.lmuDataPlugin
         // ── Presets ───────────────────────────────────────────────────────────
         // Human-readable persistent store — sits with the settings file in PluginsData\Common.
         // Format: { "<preset name>": { "Energy": bool, "Extended": bool, "GameInfos": bool, "Pit": bool, "PitMenu": bool, "TeamInfos": bool, "VehicleInfos": bool, "TrackInfos": bool, "Tyres": bool, "VehicleCond": bool, "Weather": bool, "Session": bool, "TrackData": bool, "PitStopEst": bool, "RacePlayer": bool } }
-        private static readonly string PresetsPath = Path.Combine("C:\\Program Files (x86)\\SimHub\\PluginsData\\Common", "TordeRa.lmuDataPlugin_presets.json");
+        private static readonly string PresetsPath = Path.Combine(Path.GetDirectoryName(LMURepairAndRefuelData.Path), "TordeRa.lmuDataPlugin_presets.json");
 
         // ── Built-in presets (hardcoded, always available, shown in separate combobox) ──
         private static JObject MakePreset(
