@@ -128,13 +128,12 @@ namespace Tests
 
             // With no lap average the best lap counts: 3000 s at 99 s.
             var noAverage = LmuGame.Frame(lap: 1, carClass: "LMP2");
-            game.Host.PlayUntil(noAverage, () => Math.Abs(game.Num("GameInfos.Computed_RemainLaps") - 30.3) < 1e-3);
-            Assert.Equal(84.8, game.Num("Energy.Fuel.NeededUntilEnd_L"), 3);
+            game.Host.PlayUntil(noAverage, () => Math.Abs(game.Num("GameInfos.Computed_RemainLaps") - 30.3) < 1e-3
+                && Math.Abs(game.Num("Energy.Fuel.NeededUntilEnd_L") - 84.8) < 1e-3);
 
             var noLapTime = LmuGame.Frame(lap: 1, carClass: "LMP2");
             noLapTime.NewData.BestLapTime = TimeSpan.Zero;
-            game.Host.PlayUntil(noLapTime, () => game.Num("GameInfos.Computed_RemainLaps") == 0);
-            Assert.Equal(-1, game.Num("Energy.Fuel.toRefill_L"));
+            game.Host.PlayUntil(noLapTime, () => game.Num("GameInfos.Computed_RemainLaps") == 0 && game.Num("Energy.Fuel.toRefill_L") == -1);
         }
 
         [Fact]

@@ -56,7 +56,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Plays frames through the host stand-in until a condition holds, as SimHub keeps calling
+    /// Plays a frame through the host stand-in until a condition holds, as SimHub keeps calling
     /// DataUpdate while the plug-in's workers answer.
     /// </summary>
     public static class HostExtensions
@@ -69,6 +69,8 @@ namespace Tests
                 Assert.True(DateTime.UtcNow < until, "timed out");
                 host.Play(frame, 0.1);
             }
+            // Values computed together may be published a poll apart: let one more poll through.
+            host.Play(frame, 0.5);
         }
     }
 }
