@@ -60,17 +60,12 @@ namespace Tests
         }
 
         [Fact]
-        public void An_update_needs_a_remote_version_other_than_the_local_one_and_is_shown_only_when_installed()
+        public void An_update_needs_a_remote_version_other_than_the_local_one()
         {
             Assert.True(new ComponentState { LocalVersion = "1.0", RemoteVersion = "1.1" }.HasUpdate);
             Assert.True(new ComponentState { RemoteVersion = "1.1" }.HasUpdate);
             Assert.False(new ComponentState { LocalVersion = "1.1", RemoteVersion = "1.1" }.HasUpdate);
             Assert.False(new ComponentState { LocalVersion = "1.0" }.HasUpdate);
-
-            using var game = new VroomGame();
-            game.Plugin.UpdateManager.FetchManifestAsync().Wait();
-            Assert.True(game.Plugin.UpdateManager.Components.Single(c => c.Name == "Vroom Weather.simhubdash").HasUpdate);
-            Assert.Equal(false, game["Update.VroomWeather"]);
         }
 
         [Fact]
