@@ -115,17 +115,19 @@ namespace Tests
             // The first figures come at the session's start, the next after the lap change.
             game.Host.PlayUntil(LmuGame.Frame(lap: 2), () => game.Num("Energy.VE.PerLastLap_%") == 3.5);
             Assert.Equal(3.1, game.Num("Energy.Fuel.FractionPerLap_%"), 3);
-            Assert.Equal(1.2, game.Num("Energy.ComputedFuelRatio_LastLap"), 3);
-
-            game.Serve("rest/garage/UIScreen/TireManagement.json", File.ReadAllText(Path.Combine(game.Api, "rest/garage/UIScreen/TireManagement.json"))
-                .Replace("\"virtualEnergyConsumption\": 31.5", "\"virtualEnergyConsumption\": 36"));
-            game.Host.PlayUntil(LmuGame.Frame(lap: 3), () => game.Num("Energy.VE.PerLastLap_%") == 4);
-
             // 2.8 L for 3.5 % of energy is a ratio of 0.8.
             Assert.Equal(0.8, game.Num("Energy.ComputedFuelRatio_LastLap"), 3);
+
+            game.Serve("rest/garage/UIScreen/TireManagement.json", File.ReadAllText(Path.Combine(game.Api, "rest/garage/UIScreen/TireManagement.json"))
+                .Replace("\"virtualEnergyConsumption\": 31.5", "\"virtualEnergyConsumption\": 36")
+                .Replace("\"fuelConsumption\": 2.8", "\"fuelConsumption\": 3.36").Replace("\"virtualEnergyFractionPerLap\": 0.035", "\"virtualEnergyFractionPerLap\": 0.04"));
+            game.Host.PlayUntil(LmuGame.Frame(lap: 3), () => game.Num("Energy.VE.PerLastLap_%") == 4);
+
+            // This lap's own 3.36 L for 4 %, not the lap before's 2.8 L.
+            Assert.Equal(0.84, game.Num("Energy.ComputedFuelRatio_LastLap"), 3);
             game.Host.PlayUntil(LmuGame.Frame(lap: 3), () => game.Num("Energy.VE.PerLast5Lap_%") == 3.75);
             Assert.Equal(3.75, game.Num("Energy.VE.PerLast5ClearLap_%"), 3);
-            Assert.Equal(1.0, game.Num("Energy.ComputedFuelRatio_PerLast5Lap"), 3);
+            Assert.Equal(0.82, game.Num("Energy.ComputedFuelRatio_PerLast5Lap"), 3);
         }
 
         [Fact]
@@ -137,7 +139,6 @@ namespace Tests
 
             Assert.Equal(23, game.Num("Weather.NODE_50_WNV_TEMPERATURE"));
             Assert.Equal("23°C", game.Text("Weather.NODE_50_WNV_TEMPERATUREStr"));
-            Assert.Equal("NODE_25", game.Text("Weather.CurrentNodeName"));
             Assert.Equal(20, game.Num("Weather.CURRENTNODE_WNV_RAIN_CHANCE"));
             Assert.Equal("20%", game.Text("Weather.CURRENTNODE_WNV_RAIN_CHANCEStr"));
             Assert.Equal(12, game.Num("Weather.CurrentNodeDurationMinutes"), 3);

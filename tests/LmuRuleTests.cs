@@ -156,7 +156,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Track_segments_prefer_turns_wrap_past_the_line_and_class_times_need_the_class()
+        public void Track_segments_prefer_turns_wrap_past_the_line_class_times_need_the_class_and_reverse_reads_the_R_row()
         {
             using var game = new LmuGame();
             game.Host.PlayUntil(LmuGame.Frame(), () => game.Text("Track.SegmentName") == "Mulsanne Straight");
@@ -170,6 +170,11 @@ namespace Tests
 
             game.Host.Play(LmuGame.Frame(carClass: "LMP2"), 0.3);
             Assert.Equal("No Data", game.Text("Track.Time.PitStop"));
+
+            var reverse = LmuGame.Frame();
+            reverse.NewData.Gear = "R";
+            game.Host.Play(reverse, 0.3);
+            Assert.Equal("6800", game.Text("Redline.PerGear"));
         }
 
         [Fact]

@@ -577,9 +577,9 @@ namespace TordeRa.lmuDataPlugin
             }
 
             int gear;
-            // Any gear value that fails to convert is treated as neutral.
+            // SimHub hands reverse as "R"; any other gear value that fails to convert is treated as neutral.
             try { gear = Convert.ToInt32(data.NewData.Gear); }
-            catch { gear = 0; }
+            catch { gear = data.NewData.Gear == "R" ? -1 : 0; }
 
             string gearKey = gear < 0 ? "R" :
                              gear == 0 ? "N" :

@@ -41,7 +41,9 @@ namespace TordeRa.lmuDataPlugin
         private readonly List<float> _fuelRatioAvg = new List<float>();
         private int _energyCurrentIndex;
         // Each history keeps its own write position, so the oldest lap is the one replaced.
-        private int _clearEnergyCurrentIndex, _fuelCurrentIndex, _lapTimeCurrentIndex;
+        private int _clearEnergyCurrentIndex;
+        private int _fuelCurrentIndex;
+        private int _lapTimeCurrentIndex;
         private int _fuelRatioCurrentIndex;
         private float _computedFuelRatioLastLap;
 

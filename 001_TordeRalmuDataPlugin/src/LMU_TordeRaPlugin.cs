@@ -142,8 +142,8 @@ namespace TordeRa.lmuDataPlugin
                             // Example: a fuel use of 2.4 with energyFrac 0.03 gives (2.4 / 0.03) /
                             // 100 = 0.8; a zero or negative input falls back to the configured
                             // FuelRatio.
-                            _computedFuelRatioLastLap = (energyFrac > 0 && _shFuelConsumptionValue > 0f) ?
-                                (_shFuelConsumptionValue / (float)energyFrac) / 100 :
+                            _computedFuelRatioLastLap = (energyFrac > 0 && _fuelCons > 0f) ?
+                                (_fuelCons / (float)energyFrac) / 100 :
                                 LMURepairAndRefuelData.FuelRatio;
 
                             UpdateFuelAndEnergyData(_fuelCons, fuelFrac, energyFrac, energy);
