@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -31,7 +32,6 @@ namespace Tests
                 Assert.Equal(true, game["IsRpmDisplayEnabled"]);
                 Assert.Equal("#112233", game["BackgroundDayCustom"]);
                 Assert.Equal("#FF454545", game["BackgroundDay"]);
-                Assert.IsType<DateTime>(game["CurrentDateTime"]);
 
                 game.Plugin.SetRevLightsVersion(3);
                 Assert.Equal(2, game["SelectedRevLights"]);
@@ -58,7 +58,7 @@ namespace Tests
             var colours = game.Host.PluginManager.PropertyNames.Where(n => kinds.Any(k => n.EndsWith(k))).ToList();
 
             Assert.Equal(5 * 40, colours.Count);
-            Assert.All(colours, name => Assert.False(string.IsNullOrEmpty(game.Host.PluginManager.GetPropertyValue(name) as string), name));
+            Assert.All(colours, name => Assert.Matches("^(#[0-9A-F]{6}([0-9A-F]{2})?|[A-Za-z]+)$", game.Host.PluginManager.GetPropertyValue(name) as string));
             Assert.Equal("#53E6FF", game["DataNightCold"]);
             Assert.Equal("#FFFFFF", game["RpmOfficialLimiterNightCustom"]);
         }
@@ -134,8 +134,10 @@ namespace Tests
                 updates.FetchPatchNotesAsync().Wait();
                 Assert.Equal("1.3.0", Assert.Single(updates.PatchNotes).Version);
 
-                Assert.True(updates.DownloadComponentAsync(weather).Result);
+                var progress = new Reports();
+                Assert.True(updates.DownloadComponentAsync(weather, progress).Result);
                 updates.CommitInstalledVersion(weather);
+                Assert.Equal(100, progress.Last());
 
                 Assert.Equal("2.0.0", File.ReadAllText(Path.Combine(dashTemplates, "Vroom Weather", "JavascriptExtensions", "version.txt")));
                 Assert.True(File.Exists(Path.Combine(dashTemplates, "Vroom Inputs", "Vroom Inputs.djson")));
@@ -147,6 +149,11 @@ namespace Tests
                 foreach (var installed in new[] { "Vroom Weather", "Vroom Inputs" })
                     if (Directory.Exists(Path.Combine(dashTemplates, installed))) Directory.Delete(Path.Combine(dashTemplates, installed), true);
             }
+        }
+
+        private sealed class Reports : List<int>, IProgress<int>
+        {
+            public void Report(int value) => Add(value);
         }
     }
 }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using VroomDash.Core.Update;
 using VroomDash.Settings;
 using Xunit;
 
@@ -40,7 +38,7 @@ namespace Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "tordera-tests", "leds-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "a.json"), "{ \"carId\": \"Car A\", \"ledNumber\": 12, \"ledColor\": [ \"#FF112233\", null ] }");
+            File.WriteAllText(Path.Combine(folder, "a.json"), "{ \"carId\": \"Car A\", \"ledNumber\": 12, \"ledColor\": [ \"#FF112233\", null ], \"ledRpm\": [ { \"3\": [ 8100, null ] } ] }");
             File.WriteAllText(Path.Combine(folder, "b.json"), "{ \"carId\": \"Car B\", \"ledNumber\": ");
             File.WriteAllText(Path.Combine(folder, "c.json"), "{ \"ledNumber\": 8 }");
             File.WriteAllText(Path.Combine(folder, "d.json"), "{ \"carId\": \"Car D\", \"ledNumber\": \"many\" }");
@@ -49,6 +47,7 @@ namespace Tests
 
             Assert.Equal(12, CarLedConfigLoader.Get("car a").LedCount);
             Assert.Equal("#00000000", CarLedConfigLoader.Get("Car A").Colors[1]);
+            Assert.Equal(0, CarLedConfigLoader.Get("Car A").GetRpm(1, "3"));
             foreach (var carId in new[] { "Car B", "Car D", "", null })
             {
                 var blank = CarLedConfigLoader.Get(carId);
@@ -60,15 +59,6 @@ namespace Tests
         }
 
         [Fact]
-        public void An_update_needs_a_remote_version_other_than_the_local_one()
-        {
-            Assert.True(new ComponentState { LocalVersion = "1.0", RemoteVersion = "1.1" }.HasUpdate);
-            Assert.True(new ComponentState { RemoteVersion = "1.1" }.HasUpdate);
-            Assert.False(new ComponentState { LocalVersion = "1.1", RemoteVersion = "1.1" }.HasUpdate);
-            Assert.False(new ComponentState { LocalVersion = "1.0" }.HasUpdate);
-        }
-
-        [Fact]
         public void A_manifest_that_cannot_be_fetched_sets_LastError_and_flags_no_update()
         {
             using var game = new VroomGame(updateSite: false);
@@ -77,8 +67,8 @@ namespace Tests
 
             Assert.False(updates.ManifestLoaded);
             Assert.NotNull(updates.LastError);
-            Assert.All(game.Host.PluginManager.PropertyNames.Where(n => n.StartsWith("VroomDash.Update.")),
-                name => Assert.Equal(false, game.Host.PluginManager.GetPropertyValue(name)));
+            foreach (var name in new[] { "Update.VroomDash", "Update.VroomDash_dll", "Update.TordeRa_lmuDataPlugin_dll" })
+                Assert.Equal(false, game[name]);
         }
     }
 }

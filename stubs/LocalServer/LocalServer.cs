@@ -58,6 +58,7 @@ namespace LocalServer
                 return;
             }
             context.Response.ContentType = path.EndsWith(".json") ? "application/json" : "application/octet-stream";
+            context.Response.ContentLength = new FileInfo(path).Length;
             await context.Response.SendFileAsync(path);
         }
 

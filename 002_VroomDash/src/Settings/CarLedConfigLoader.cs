@@ -94,7 +94,7 @@ namespace VroomDash.Settings
                         {
                             int[] values = new int[thresholds.Count];
                             for (int i = 0; i < thresholds.Count; i++)
-                                values[i] = thresholds[i]?.Value<int>() ?? 0;
+                                values[i] = thresholds[i]?.Value<int?>() ?? 0;
                             config.RpmByGear[gearProp.Name] = values;
                         }
                     }

@@ -34,7 +34,7 @@ namespace VroomDash.Settings
         public const string DataAltNightWarm  = "#C16100";
         public const string DataAltNightCold  = "#007CA6";
 
-        public const string DataAlt2Day        = "#Black";
+        public const string DataAlt2Day        = "Black";
         public const string DataAlt2NightWarm  = "#000000";
         public const string DataAlt2NightCold  = "#FFFFFF";
 

@@ -96,9 +96,12 @@ namespace VroomDash.UI
 
             UpdateStatus.Text = $"Installing {component.Name}...";
             var progress = new Progress<int>(p => UpdateStatus.Text = $"Installing {component.Name}... {p}%");
-            if (await Plugin.UpdateManager.DownloadComponentAsync(component, progress))
+            bool installed = await Plugin.UpdateManager.DownloadComponentAsync(component, progress);
+            if (installed)
                 Plugin.UpdateManager.CommitInstalledVersion(component);
             ShowUpdates();
+            // The install's own outcome, not an error left by an earlier download.
+            UpdateStatus.Text = installed ? $"{component.Name} installed" : $"{component.Name} could not be installed";
         }
 
         private void ShowUpdates()
