@@ -141,7 +141,7 @@ namespace Tests
             Assert.Equal("23°C", game.Text("Weather.NODE_50_WNV_TEMPERATUREStr"));
             Assert.Equal(20, game.Num("Weather.CURRENTNODE_WNV_RAIN_CHANCE"));
             Assert.Equal("20%", game.Text("Weather.CURRENTNODE_WNV_RAIN_CHANCEStr"));
-            Assert.Equal(12, game.Num("Weather.CurrentNodeDurationMinutes"), 3);
+            Assert.Equal(15, game.Num("Weather.CurrentNodeDurationMinutes"), 3);
             Assert.Equal(10, game.Num("Weather.TimeUntil_NODE_50"), 3);
             Assert.Equal(0, game.Num("Weather.TimeUntil_NODE_25"), 3);
         }

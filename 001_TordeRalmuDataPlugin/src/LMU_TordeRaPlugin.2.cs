@@ -283,9 +283,9 @@ namespace TordeRa.lmuDataPlugin
 
             // These three names are computed values and do not come from _weatherData.
             if (name == "CurrentSessionLengthMinutes") return _currentSessionLengthMinutes;
-            // The session is split into five nodes (START, 25, 50, 75, FINISH), so a 60 min
-            // session gives 12.0 minutes per node.
-            if (name == "CurrentNodeDurationMinutes") return _currentSessionLengthMinutes / 5.0;
+            // The five nodes (START, 25, 50, 75, FINISH) mark the quarters of the session, so the
+            // current node lasts a quarter: a 60 min session gives 15.0 minutes per node.
+            if (name == "CurrentNodeDurationMinutes") return _currentSessionLengthMinutes / 4.0;
             if (name == "CurrentNodeName") return _currentNode;
 
             if (name.StartsWith("TimeUntil_"))
@@ -630,8 +630,10 @@ namespace TordeRa.lmuDataPlugin
                         try
                         {
                             // Whether the load worked is judged by _trackJsonData being set, since
-                            // LoadTrackData returns no result.
-                            await LoadTrackData(_sessionTrackId, _curGame ?? string.Empty).ConfigureAwait(false);
+                            // LoadTrackData returns no result. After a track change during the
+                            // load, the new track starts its own load once this one has ended.
+                            await LoadTrackData(trackId, _curGame ?? string.Empty).ConfigureAwait(false);
+                            if (trackId != _sessionTrackId) return;
                             if (_trackJsonData != null && trackCacheKey != null)
                             {
                                 _trackDataCache[trackCacheKey] = _trackJsonData;
@@ -678,7 +680,8 @@ namespace TordeRa.lmuDataPlugin
                 if (File.Exists(localPath))
                 {
                     string localJson = File.ReadAllText(localPath);
-                    _trackJsonData = JObject.Parse(localJson);
+                    // Data of a track left while it loaded is not kept.
+                    if (trackId == _sessionTrackId) _trackJsonData = JObject.Parse(localJson);
                     return;
                 }
 
@@ -687,7 +690,8 @@ namespace TordeRa.lmuDataPlugin
                 var json = await SafeGetStringRawAsync(url).ConfigureAwait(false);
                 if (string.IsNullOrEmpty(json)) return;
 
-                _trackJsonData = JObject.Parse(json);
+                var trackJson = JObject.Parse(json);
+                if (trackId == _sessionTrackId) _trackJsonData = trackJson;
                 // The file is written only after the JSON has parsed, so text that does not parse
                 // is never saved.
                 File.WriteAllText(localPath, json);

@@ -72,8 +72,8 @@ namespace TordeRa.lmuDataPlugin
                 // Timeout of 5 seconds for this request only, separate from the client's own
                 // timeout.
                 using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(5)))
+                using (var response = await _httpClient.GetAsync(url, cts.Token).ConfigureAwait(false))
                 {
-                    var response = await _httpClient.GetAsync(url, cts.Token).ConfigureAwait(false);
                     // Null here, rather than "{}", lets callers tell "no content" apart from an
                     // empty JSON object.
                     if (!response.IsSuccessStatusCode) return null;

@@ -350,6 +350,10 @@ namespace TordeRa.lmuDataPlugin
 
             try
             {
+                // The previous attempt's socket and token source are released before new ones
+                // are made.
+                _webSocket?.Dispose();
+                _wsCts?.Dispose();
                 _wsCts = new CancellationTokenSource();
                 _webSocket = new ClientWebSocket();
                 await _webSocket.ConnectAsync(new Uri("ws://localhost:6398/websocket/ui"), _wsCts.Token);

@@ -173,7 +173,7 @@ namespace TordeRa.lmuDataPlugin
             // The preset is built from PluginSections, not the checkboxes. The two stay in step
             // only while the section handlers are attached.
             presets[name] = CurrentSectionsToJson();
-            SavePresetsFile(presets);
+            if (!SavePresetsFile(presets)) return;
             RefreshPresetList();
             // This is selected only after RefreshPresetList, because the name must already be in
             // the new ItemsSource.
@@ -326,19 +326,22 @@ namespace TordeRa.lmuDataPlugin
             return new JObject();
         }
 
-        private void SavePresetsFile(JObject presets)
+        private bool SavePresetsFile(JObject presets)
         {
             try
             {
                 // CreateDirectory does nothing when the folder already exists.
                 Directory.CreateDirectory(Path.GetDirectoryName(PresetsPath));
                 File.WriteAllText(PresetsPath, presets.ToString(Newtonsoft.Json.Formatting.Indented));
+                return true;
             }
             catch (Exception ex)
             {
-                // Write failures are only logged. The preset list is reloaded from disk
-                // afterwards, so it shows what the file really holds.
+                // Write failures are logged and shown. Save then keeps the name in its box; Delete
+                // reloads the preset list from disk, so it shows what the file really holds.
                 SimHub.Logging.Current.Error("SavePresetsFile: " + ex);
+                MessageBox.Show("The presets file could not be saved:\n" + ex.Message, "Preset", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
         #endregion
