@@ -6,6 +6,7 @@ using System.Threading;
 using GameReaderCommon;
 using Newtonsoft.Json.Linq;
 using SimHubHost;
+using VroomDash.Core.Update;
 using Xunit;
 
 namespace Tests
@@ -141,11 +142,18 @@ namespace Tests
 
                 Assert.Equal("2.0.0", File.ReadAllText(Path.Combine(dashTemplates, "Vroom Weather", "JavascriptExtensions", "version.txt")));
                 Assert.True(File.Exists(Path.Combine(dashTemplates, "Vroom Inputs", "Vroom Inputs.djson")));
+                updates.RefreshComponentVersions();
                 Assert.Equal("2.0.0", weather.LocalVersion);
                 Assert.Equal(false, game["Update.VroomWeather"]);
+
+                // A plug-in is installed as its DLL in the SimHub folder.
+                var plugin = new ComponentState { Name = "Installed.dll", Type = "plugin", DownloadUrl = "http://localhost:6400/files/updates.json" };
+                Assert.True(updates.DownloadComponentAsync(plugin).Result);
+                Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "Installed.dll")));
             }
             finally
             {
+                File.Delete(Path.Combine(AppContext.BaseDirectory, "Installed.dll"));
                 foreach (var installed in new[] { "Vroom Weather", "Vroom Inputs" })
                     if (Directory.Exists(Path.Combine(dashTemplates, installed))) Directory.Delete(Path.Combine(dashTemplates, installed), true);
             }

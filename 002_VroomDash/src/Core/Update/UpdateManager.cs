@@ -61,7 +61,7 @@ namespace VroomDash.Core.Update
             KnownComponents
                 .Where(known =>
                     string.Equals(known.Type, "dashboard", StringComparison.OrdinalIgnoreCase) &&
-                    _localVersions.ContainsKey(known.Name) &&
+                    _localVersions.ContainsKey(known.Name.Split('.')[0]) &&
                     !Directory.Exists(Path.Combine(_dashTemplatesPath,
                         Path.GetFileNameWithoutExtension(known.Name))))
                 .ToList()
@@ -71,7 +71,7 @@ namespace VroomDash.Core.Update
                     Components.Where(c => string.Equals(c.Name, known.Name))
                               .ToList()
                               .ForEach(c => c.LocalVersion = null);
-                    _localVersions.Remove(known.Name);
+                    _localVersions.Remove(known.Name.Split('.')[0]);
                 });
         }
         public void InitializeComponents()
@@ -168,9 +168,8 @@ namespace VroomDash.Core.Update
                 if (!File.Exists(dllPath))
                     return null;
 
-                return System.Reflection.Assembly
-                    .LoadFile(dllPath)
-                    .GetName()
+                return System.Reflection.AssemblyName
+                    .GetAssemblyName(dllPath)
                     .Version
                     .ToString();
             }
@@ -189,7 +188,7 @@ namespace VroomDash.Core.Update
         public void CommitInstalledVersion(ComponentState component)
         {
             component.LocalVersion = component.RemoteVersion;
-            SetLocalVersion(component.Name, component.RemoteVersion);
+            SetLocalVersion(component.Name.Split('.')[0], component.RemoteVersion);
         }
 
         public async Task FetchManifestAsync()
@@ -247,18 +246,22 @@ namespace VroomDash.Core.Update
             if (string.IsNullOrEmpty(component.DownloadUrl))
                 return false;
 
+            string tempFile = null;
             try
             {
-                HttpResponseMessage response = await _http
-                    .GetAsync(component.DownloadUrl, HttpCompletionOption.ResponseHeadersRead);
+                using (HttpResponseMessage response = await _http
+                    .GetAsync(component.DownloadUrl, HttpCompletionOption.ResponseHeadersRead))
+                {
+                    response.EnsureSuccessStatusCode();
 
-                response.EnsureSuccessStatusCode();
-
-                var totalBytes = response.Content.Headers.ContentLength ?? -1L;
-                string tempFile = await DownloadFileToTempFile(progress, response, totalBytes);
+                    var totalBytes = response.Content.Headers.ContentLength ?? -1L;
+                    tempFile = await DownloadFileToTempFile(progress, response, totalBytes);
+                }
 
                 if (component.Type == "dashboard")
                     MoveTempFileDashBoardToDashFolder(component, tempFile);
+                else
+                    File.Copy(tempFile, Path.Combine(_simHubRoot, component.Name), true);
 
                 try { File.Delete(tempFile); } catch { }
 
@@ -266,6 +269,7 @@ namespace VroomDash.Core.Update
             }
             catch (Exception ex)
             {
+                try { File.Delete(tempFile); } catch { }
                 LastError = $"Download failed ({component.Name}): {ex.Message}";
                 Current.Info($"[VroomDash] {LastError}");
                 return false;
@@ -330,18 +334,20 @@ namespace VroomDash.Core.Update
 
         private async Task<bool> DownloadBundledFileAsync(BundledFileInfo bundled, string parentType)
         {
+            string tempFile = null;
             try
             {
-                HttpResponseMessage response = await _http
-                    .GetAsync(bundled.Url, HttpCompletionOption.ResponseHeadersRead);
-
-                response.EnsureSuccessStatusCode();
-
-                string tempFile = Path.GetTempFileName();
-                using (var stream = await response.Content.ReadAsStreamAsync())
-                using (var fileStream = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
+                using (HttpResponseMessage response = await _http
+                    .GetAsync(bundled.Url, HttpCompletionOption.ResponseHeadersRead))
                 {
-                    await stream.CopyToAsync(fileStream);
+                    response.EnsureSuccessStatusCode();
+
+                    tempFile = Path.GetTempFileName();
+                    using (var stream = await response.Content.ReadAsStreamAsync())
+                    using (var fileStream = new FileStream(tempFile, FileMode.Create, FileAccess.Write))
+                    {
+                        await stream.CopyToAsync(fileStream);
+                    }
                 }
 
                 if (parentType == "dashboard")
@@ -361,6 +367,7 @@ namespace VroomDash.Core.Update
             }
             catch (Exception ex)
             {
+                try { File.Delete(tempFile); } catch { }
                 Current.Info($"[VroomDash] Bundled download failed ({bundled.Name}): {ex.Message}");
                 return false;
             }
