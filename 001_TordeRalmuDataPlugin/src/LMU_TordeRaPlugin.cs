@@ -1,383 +1,461 @@
 using GameReaderCommon;
-using MahApps.Metro;
 using Newtonsoft.Json.Linq;
 using SimHub.Plugins;
 using System;
-using System.Collections.Generic;
-using System.Linq;
+using System.IO;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.WebSockets;
-using System.Text;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Forms;
 
 namespace TordeRa.lmuDataPlugin
 {
+    [PluginDescription("Tordera simhub's plugin for LMU")]
+    [PluginAuthor("Drabevel")]
+    [PluginName("TordeRa LMU Data plugin")]
     public partial class LMU_TordeRaPlugin : IPlugin, IDataPlugin, IWPFSettings
     {
-        private bool IsSessionChanged(dynamic oldData, dynamic newData, Guid newSessionId)
+        private SettingsControl _settingsControlWpf;
+
+        private Task _jsonDataTask;
+        private Task _consumptionsTask;
+        private Task _carLoadTask;
+        private Task _trackLoadTask;
+        private string _curGame;
+        private bool _gameRunning;
+        private Guid _sessionId;
+        private bool _outFromPitFlag;
+        private bool _inToPitFlag;
+        private bool _lapInvalidated;
+        private double _sessionTimeStamp;
+        private float _lastLapTime;
+        private Task _sessionWorkerTask;
+
+        private int _updateConsumptionDelayCounter;
+        private bool _updateConsumptionFlag;
+        private bool _needUpdateData;
+        private float _shFuelConsumptionValue;
+        private float _sessionTimeLeftInSeconds;
+        private float _bestLapTime;
+        private float _computedRemainLaps;
+        private float _fuelNeededUntilEnd;
+        private float _fuelConsumption;
+        private int _maxFuel;
+        private float _currentFuel;
+        private int _isInPit;
+        private string _carId;
+
+        private object _mFrontAntiSway;
+        private object _mRearAntiSway;
+        private object _mMotorMap;
+        private object _mMigration;
+        private float _fuelCons;
+
+        private float _bestLap;
+        private double _averageLapTime;
+
+        private JArray _pitMenuJSONData;
+
+        // ── REST ENDPOINTS ────────────────────────────────────────────────
+        // HttpClient: re-use and give it a short timeout so slow REST calls
+        // never stall the main thread or the close handshake.
+        private HttpClient _httpClient;
+        private const string UrlGameState = "http://localhost:6397/rest/sessions/GetGameState";
+        private const string UrlRepairRefuel = "http://localhost:6397/rest/garage/UIScreen/RepairAndRefuel";
+        private const string UrlTireManagement = "http://localhost:6397/rest/garage/UIScreen/TireManagement";
+        private const string UrlSessionInfo = "http://localhost:6397/rest/watch/sessionInfo";
+        private const string UrlCarSetup = "http://localhost:6397/rest/garage/UIScreen/CarSetupOverview";
+        private const string UrlSessionsForEvent = "http://localhost:6397/rest/sessions/GetSessionsInfoForEvent";
+        private const string UrlLoadingScreen = "http://localhost:6397/navigation/GetLoadingScreen";
+        private const string ApiBaseUrl = "http://localhost:6397/rest/";
+
+        private readonly string GameName = "LMU";
+        private const int TimerIntervalMs = 1000;
+
+        // ── WEBSOCKET ──────────────────────────────────────────────────────
+        private ClientWebSocket _webSocket;
+        private CancellationTokenSource _wsCts;
+        private Task _wsTask;
+        private bool _wsConnected;
+
+        // Track Data
+        private JObject _trackJsonData;
+        private string _trackSegment;
+        private int? _segmentNumber;
+        private string _sessionTrackId;
+        private double _driverTrackPositionPercent;
+        private string _sessionCarClass;
+        private int _timeDT;
+        private int _timeSNG;
+        private int _timePIT;
+        private bool _trackDataLoading;
+
+        //Car Data
+
+        private JObject _carJsonData;
+        private string _sessionCarId;
+        private bool _carDataLoading;
+
+        // Weather
+        private System.Timers.Timer _weatherTimer;
+        private JObject _weatherData;
+        private int _currentSessionLengthMinutes;
+        private bool _weatherTimerRunning;
+        private TrackCondition? _lastTrackCondition;
+
+        public bool IsEnded { get; private set; }
+        public bool GetJSonDataIsEnded { get; private set; }
+        public bool CalculateConsumptionsIsEnded { get; private set; }
+        public bool StopUpdate { get; set; }
+
+        public int Priority => 1;
+        public PluginManager PluginManager { get; set; }
+        public string AssemblyVersion => Assembly.GetExecutingAssembly().GetName().Version.ToString();
+        public float? AverageLapTime { get; private set; }
+
+        public void Init(PluginManager pluginManager)
         {
-            // A change of session type, a restart toggle or a new session id each count as a new
-            // session.
-            return oldData.SessionTypeName != newData.SessionTypeName ||
-                   oldData.IsSessionRestart != newData.IsSessionRestart ||
-                   !newSessionId.Equals(_sessionId);
-        }
+            PluginManager = pluginManager;
+            // The 5 s timeout keeps a hung local REST call from holding a worker indefinitely.
+            _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-        private void ResetSessionData(Guid newSessionId, float sessionTimeLeft)
-        {
-            _sessionId = newSessionId;
-            _lastLapTime = 0;
-            _sessionTimeStamp = sessionTimeLeft;
-
-            // Reset consumption related properties
-            LMURepairAndRefuelData.EnergyPerLastLapP = 0;
-            LMURepairAndRefuelData.EnergyPerLastLap = 0;
-            LMURepairAndRefuelData.EnergyPerLast5Lap = 0;
-            LMURepairAndRefuelData.EnergyPerLast5ClearLap = 0;
-            // The computed ratios fall back to the configured FuelRatio rather than zero, so
-            // estimates stay usable until new laps arrive.
-            LMURepairAndRefuelData.ComputedFuelRatioLastLap = LMURepairAndRefuelData.FuelRatio;
-            LMURepairAndRefuelData.ComputedFuelRatio_Last5Lap = LMURepairAndRefuelData.FuelRatio;
-
+            // Histories are emptied before the worker tasks start so they never see stale laps.
             ClearAllHistories();
-        }
+            // Path must be set before LoadConfiguration, which reads from it.
+            LMURepairAndRefuelData.Path = PluginManager.GetCommonStoragePath("TordeRa.lmuDataPlugin.json");
+            LoadConfiguration();
 
-        private bool IsNewLap(dynamic oldData, dynamic newData)
-        {
-            // A lap also counts as new when no last-lap energy exists yet and no update is
-            // pending, so the first figures appear without waiting for a lap change.
-            return oldData.CurrentLap < newData.CurrentLap ||
-                  (LMURepairAndRefuelData.EnergyPerLastLapP == 0 && !_updateConsumptionFlag);
-        }
+            StartTask(ref _jsonDataTask, Lmu_GetJSonDataThread, "GetJSonDataThread");
+            StartTask(ref _consumptionsTask, Lmu_CalculateConsumptionsThread, "CalculateConsumptionsThread");
+            _sessionWorkerTask = Task.Run(() => SessionWorkerLoop(_ctsSession.Token));
 
-        private void AddOrUpdateCircularList<T>(List<T> list, ref int index, T value)
-        {
-            // While fewer than five entries exist, values are appended and index tracks the last
-            // one, so an empty list starts at index 0.
-            if (list.Count < 5)
+            // The timer is only created here. DataUpdate starts and stops it as the game state
+            // changes.
+            _weatherTimer = new System.Timers.Timer(1000);
+            // System.Timers.Timer raises Elapsed every second on the thread pool without waiting
+            // for the awaited fetch, so a fetch slower than a second overlaps the next one.
+            _weatherTimer.Elapsed += async (s, e) =>
             {
-                list.Add(value);
-                index = list.Count - 1;
-            }
-            else
-            {
-                // Once full, the list holds the last five values and index points at the newest,
-                // wrapping from 4 back to 0.
-                index = (index + 1) % 5;
-                list[index] = value;
-            }
+                await FetchWeather();
+            };
+
+            if (PluginSections.Weather)
+            InitializeWeatherProperties();
+
+            AddPropertyToSimHUB(pluginManager);
+            SimHub.Logging.Current.Info((object)("[TordeRa Fusion] Initialized. Version: " + this.AssemblyVersion));
         }
 
-        private async Task Lmu_CalculateConsumptionsThread()
+        private void LoadConfiguration()
         {
+            // With no file, only the timeout is reset and the sections keep their current values.
+            if (!File.Exists(LMURepairAndRefuelData.Path))
+            {
+                ButtonBindSettings.DataUpdateThreadTimeout = 300;
+                return;
+            }
             try
             {
-                await Task.Delay(500, _ctsConsumptions.Token);
+                JObject config = JObject.Parse(File.ReadAllText(LMURepairAndRefuelData.Path));
+                ButtonBindSettings.DataUpdateThreadTimeout = JsonObject.GetValue<int>(config, "DataUpdateThreadTimeout", 300);
 
-                while (!IsEnded && !_ctsConsumptions.IsCancellationRequested)
-                {
-                    if (!_gameRunning || _gameInMenu || _gamePaused || _gameReplay || _curGame != GameName)
-                    {
-                        await Task.Delay(500, _ctsConsumptions.Token);
-                        continue;
-                    }
-
-                    if (!PluginSections.Energy)
-                    {
-                        await Task.Delay(500, _ctsConsumptions.Token);
-                        continue;
-                    }
-
-                    if (!_updateConsumptionFlag)
-                    {
-                        await Task.Delay(500, _ctsConsumptions.Token);
-                        continue;
-                    }
-
-                    // The counter set to 10 by ResetConsumptionFlags gives eleven 500 ms waits,
-                    // about 5.5 s, before the tire-management data is read after a flag is raised.
-                    if (_updateConsumptionDelayCounter >= 0)
-                    {
-                        _updateConsumptionDelayCounter--;
-                        await Task.Delay(500, _ctsConsumptions.Token);
-                    }
-                    else
-                    {
-                        try
-                        {
-                            var (pathJson, isValid) = await SafeGetStringWithStatusAsync(UrlTireManagement).ConfigureAwait(false);
-                            // A failed request still clears the flag and restarts the delay, so a
-                            // retry needs a new trigger.
-                            if (!isValid)
-                            {
-                                ResetConsumptionFlags();
-                                continue;
-                            }
-
-                            var json = SafeParse(pathJson);
-                            var expectedUsage = JsonObject.GetObject(json, "expectedUsage");
-                            if (!expectedUsage.HasValues)
-                            {
-                                ResetConsumptionFlags();
-                                continue;
-                            }
-
-                            _fuelCons = JsonObject.GetValue<float>(expectedUsage, "fuelConsumption", -1f);
-                            var fuelFrac = JsonObject.GetValue<double>(expectedUsage, "fuelFractionPerLap", -1);
-                            // The default of -0.01 becomes -1 after the scaling by 100 in
-                            // UpdateFuelAndEnergyData, matching the -1 sentinel of the other
-                            // values.
-                            var energyFrac = JsonObject.GetValue<double>(expectedUsage, "virtualEnergyFractionPerLap", -0.01);
-                            var energyPerLap = JsonObject.GetValue<float>(expectedUsage, "virtualEnergyConsumption", -1f);
-                            // Virtual energy per lap becomes a percentage of MaxVirtualEnergy,
-                            // e.g. 3.5 of 100 gives 3.5; without a positive maximum it is -1 to
-                            // avoid dividing by zero.
-                            var energy = LMURepairAndRefuelData.MaxVirtualEnergy > 0
-                                ? (energyPerLap / LMURepairAndRefuelData.MaxVirtualEnergy) * 100f
-                                : -1f;
-
-                            // Example: a fuel use of 2.4 with energyFrac 0.03 gives (2.4 / 0.03) /
-                            // 100 = 0.8; a zero or negative input falls back to the configured
-                            // FuelRatio.
-                            _computedFuelRatioLastLap = (energyFrac > 0 && _fuelCons > 0f) ?
-                                (_fuelCons / (float)energyFrac) / 100 :
-                                LMURepairAndRefuelData.FuelRatio;
-
-                            UpdateFuelAndEnergyData(_fuelCons, fuelFrac, energyFrac, energy);
-
-                            AddOrUpdateCircularList(_energyConsumptions, ref _energyCurrentIndex, (float)energy);
-                            AddOrUpdateCircularList(_fuelRatioAvg, ref _fuelRatioCurrentIndex, _computedFuelRatioLastLap);
-
-                            // Only laps with no invalidation, no pit entry or exit and not spent
-                            // in the pit feed the clean averages.
-                            if (_isLapValid && !_lapInvalidated && !_outFromPitFlag && !_inToPitFlag && _isInPit == 0)
-                            {
-                                AddOrUpdateCircularList(_clearEnergyConsumptions, ref _clearEnergyCurrentIndex, (float)energy);
-                                AddOrUpdateCircularList(_fuelConsumptions, ref _fuelCurrentIndex, _fuelCons);
-                                AddOrUpdateCircularList(_lapTimes, ref _lapTimeCurrentIndex, _lastLapTime);
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            SimHub.Logging.Current.Error($"Lmu_CalculateConsumptionsThread: {ex.Message}");
-                        }
-
-                        // Flags reset after every attempt, including one that threw, so one lap is
-                        // processed at most once.
-                        ResetConsumptionFlags();
-                        await Task.Delay(500, _ctsConsumptions.Token);
-                    }
-                }
-            }
-            catch (TaskCanceledException)
-            {
-                SimHub.Logging.Current.Info("Lmu_CalculateConsumptionsThread canceled.");
+                // A missing key leaves the section switched on.
+                PluginSections.Energy = config["Section_Energy"]?.Value<bool>() ?? true;
+                PluginSections.Extended = config["Section_Extended"]?.Value<bool>() ?? true;
+                PluginSections.GameInfos = config["Section_GameInfos"]?.Value<bool>() ?? true;
+                PluginSections.Pit = config["Section_Pit"]?.Value<bool>() ?? true;
+                PluginSections.PitMenu = config["Section_PitMenu"]?.Value<bool>() ?? true;
+                PluginSections.TeamInfos = config["Section_TeamInfos"]?.Value<bool>() ?? true;
+                PluginSections.VehicleInfos = config["Section_VehicleInfos"]?.Value<bool>() ?? true;
+                PluginSections.TrackInfos = config["Section_TrackInfos"]?.Value<bool>() ?? true;
+                PluginSections.Tyres = config["Section_Tyres"]?.Value<bool>() ?? true;
+                PluginSections.VehicleCond = config["Section_VehicleCond"]?.Value<bool>() ?? true;
+                PluginSections.Weather = config["Section_Weather"]?.Value<bool>() ?? true;
+                PluginSections.Session = config["Section_Session"]?.Value<bool>() ?? true;
+                PluginSections.TrackData = config["Section_TrackData"]?.Value<bool>() ?? true;
+                PluginSections.PitStopEst = config["Section_PitStopEst"]?.Value<bool>() ?? true;
+                PluginSections.RacePlayer = config["Section_RacePlayer"]?.Value<bool>() ?? true;
             }
             catch (Exception ex)
             {
-                SimHub.Logging.Current.Error("Unhandled in Lmu_CalculateConsumptionsThread: " + ex.Message);
+                SimHub.Logging.Current.Error((object)("LoadConfiguration: " + ex.Message));
+                // Sections assigned before the failing read keep their new values; only the
+                // timeout is reset.
+                ButtonBindSettings.DataUpdateThreadTimeout = 300;
             }
         }
 
-        private void ResetConsumptionFlags()
+        private void ClearAllHistories()
         {
-            _updateConsumptionFlag = false;
-            _updateConsumptionDelayCounter = 10;
-            _outFromPitFlag = false;
-            _inToPitFlag = false;
+            _lapTimes.Clear();
+            _energyConsumptions.Clear();
+            _clearEnergyConsumptions.Clear();
+            _fuelConsumptions.Clear();
+            _fuelRatioAvg.Clear();
         }
 
-        private void UpdateFuelAndEnergyData(float fuelCons, double fuelFrac, double energyFrac, double energy)
-        {
-            LMURepairAndRefuelData.FuelFractionPerLap = (float)Math.Round(fuelFrac * 100, 4);
-            LMURepairAndRefuelData.VirtualEnergyFractionPerLap = Math.Round(energyFrac * 100, 6);
-            LMURepairAndRefuelData.EnergyPerLastLapP = Math.Round(energy, 6);
-            // Ratios at or below 0.01 are treated as unusable and replaced with FuelRatio.
-            LMURepairAndRefuelData.ComputedFuelRatioLastLap = _computedFuelRatioLastLap > 0.01F ?
-                (float)Math.Round(_computedFuelRatioLastLap, 2) : LMURepairAndRefuelData.FuelRatio;
-            _fuelConsumption = fuelCons;
-        }
-
-
-        private async Task Lmu_GetJSonDataThread()
+        private void StartTask(ref Task task, Func<Task> action, string name)
         {
             try
             {
-                await Task.Delay(100, _ctsJsonData.Token);
-
-                while (!IsEnded && !_ctsJsonData.IsCancellationRequested)
-                {
-                    if (_gameRunning && !_gamePaused && !_gameReplay && _curGame == GameName)
-                    {
-                        try
-                        {
-                            // Static session info is loaded once per request; the flag is cleared
-                            // only after a load that did not throw, so a failed load retries next
-                            // cycle.
-                            if (_loadSessionStaticInfoFromWS)
-                            {
-                                await LoadSessionStaticInfo();
-                                _loadSessionStaticInfoFromWS = false;
-                            }
-
-                            await LoadDynamicGameData();
-
-                            _needUpdateData = true;
-                        }
-                        catch (Exception ex)
-                        {
-                            SimHub.Logging.Current.Error($"Lmu_GetJSonDataThread: {ex}");
-                        }
-                    }
-                    // The polling interval comes from the settings and is cancellable, so shutdown
-                    // does not wait a full interval.
-                    await Task.Delay(ButtonBindSettings.DataUpdateThreadTimeout, _ctsJsonData.Token);
-                }
+                // Only a failure to schedule is caught here. Exceptions thrown inside the action
+                // stay in the returned task.
+                task = Task.Run(action);
             }
-            catch (TaskCanceledException) { SimHub.Logging.Current.Info("Lmu_GetJSonDataThread canceled."); }
-            catch (Exception ex) { SimHub.Logging.Current.Error("Unhandled in Lmu_GetJSonDataThread: " + ex.Message); }
+            catch (Exception ex)
+            {
+                SimHub.Logging.Current.Error((object)("Error starting task " + name + ": " + ex.Message));
+            }
         }
 
-        private async Task SessionWorkerLoop(CancellationToken token)
+        public void End(PluginManager pluginManager)
         {
-            // Give the game 2s to boot (tokenable delay)
-            await Task.Delay(2000, token).ConfigureAwait(false);
+            // The ended flags are set before cancelling so loops that poll them stop even if they
+            // ignore the tokens.
+            CalculateConsumptionsIsEnded = GetJSonDataIsEnded = IsEnded = true;
+            _ctsJsonData.Cancel();
+            _ctsConsumptions.Cancel();
+            _ctsSession.Cancel();
+            _wsCts?.Cancel();
 
-            // One-time initial fetch
-            await TryInitialSessionDataFetch().ConfigureAwait(false);
+            // Each wait gives up after 2 s and never throws, and the whole shutdown wait is capped
+            // at 3 s.
+            Task.WhenAll(
+                SafeWaitAsync(_jsonDataTask, "GetJSonDataTask"),
+                SafeWaitAsync(_consumptionsTask, "CalculateConsumptionsTask"),
+                SafeWaitAsync(_sessionWorkerTask, "SessionWorkerTask")).Wait(millisecondsTimeout: 3000);
 
-            while (!token.IsCancellationRequested)
+            if (_webSocket?.State == WebSocketState.Open)
             {
                 try
                 {
-                    var local = _curGame;
-                    var gameRunning = _gameRunning;
-                    var isActiveGame = gameRunning && local == GameName;
-
-                    // WebSocket lifecycle
-                    if (isActiveGame && !_wsConnected && PluginSections.RacePlayer)
-                    {
-                        // A new connection attempt starts only when no previous one is still
-                        // running, which avoids parallel sockets.
-                        if (_wsTask == null || _wsTask.IsCompleted)
-                            _wsTask = Task.Run(() => InitializeWebSocket());
-                    }
-                    if (!isActiveGame || !PluginSections.RacePlayer)
-                    {
-                        if (_wsConnected)
-                        {
-                            // The flag is cleared before cancelling so the next pass can reconnect
-                            // once the game is active again.
-                            _wsConnected = false;
-                            _wsCts?.Cancel();
-                        }
-                    }
-
-                    // Quick idle cadence when game not active
-                    if (!isActiveGame)
-                    {
-                        await Task.Delay(500, token).ConfigureAwait(false);
-                        continue;
-                    }
-
-                    // Self-paced 1s minimum spacing
-                    var now = DateTime.UtcNow;
-                    // Passes closer than one second to the previous fetch only wait 100 ms, which
-                    // bounds the request rate on the local service.
-                    if (now - _sessionLastUpdate < TimeSpan.FromSeconds(1))
-                    {
-                        await Task.Delay(100, token).ConfigureAwait(false);
-                        continue;
-                    }
-                    _sessionLastUpdate = now;
-
-                    // Fetches
-                    if (PluginSections.Session)
-                        await FetchSessionData().ConfigureAwait(false);
-
-                    if (PluginSections.PitStopEst)
-                        await FetchPitStopData().ConfigureAwait(false);
-
-                    if (PluginSections.TrackData)
-                        await FetchSessionTrackData().ConfigureAwait(false);
-
-                    // Load track data if available
-                    if (!string.IsNullOrWhiteSpace(_sessionTrackId) && _trackJsonData == null)
-                        await LoadTrackData(_sessionTrackId, GameName.ToLowerInvariant()).ConfigureAwait(false);
+                    // The close handshake is bounded to one timer interval. Any failure is
+                    // swallowed so Dispose still runs.
+                    _webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Plugin stopping", CancellationToken.None).Wait(TimerIntervalMs);
                 }
-                catch (TaskCanceledException) { break; }
-                catch (Exception ex) { SimHub.Logging.Current.Error("SessionWorkerLoop: " + ex.Message); }
-
-                // Fixed 1s cadence (tokenable delay)
-                await Task.Delay(TimerIntervalMs, token).ConfigureAwait(false);
+                catch
+                {
+                }
             }
+            _webSocket?.Dispose();
+            _weatherTimer?.Stop();
+            _weatherTimer?.Dispose();
+            // The client is disposed last, after the tasks that use it have been given time to
+            // stop.
+            _httpClient?.Dispose();
+            SimHub.Logging.Current.Info((object)"[TordeRa Fusion] Plugin stopped.");
         }
-        private async Task TryInitialSessionDataFetch()
+        private async Task SafeWaitAsync(Task t, string name)
         {
+            if (t == null) return;
             try
             {
-                if (PluginSections.Session)
-                {
-                    // Session and track data are fetched once at start so values exist before the
-                    // first one-second cycle.
-                    var sessionData = await SafeGetJsonDataAsync(
-                        "http://localhost:6397/rest/sessions",
-                        new JObject());
-                    PopulateSessionProperties(sessionData);
-                }
-
-                if (PluginSections.TrackData)
-                {
-                    var jsonResult = await SafeGetJsonDataAsync(
-                        "http://localhost:6397/rest/garage/UIScreen/SessionSetup",
-                        new JObject());
-                    PopulateSessionTrackProperties(jsonResult);
-                }
+                // attende al max 2s
+                var completed = await Task.WhenAny(t, Task.Delay(2000));
+                if (completed != t) // non ha terminato nel tempo dato
+                    SimHub.Logging.Current.Info($"Task {name} could not be stopped cleanly.");
             }
             catch (Exception ex)
             {
-                SimHub.Logging.Current.Debug("TryInitialSessionDataFetch: " + ex.Message);
+                SimHub.Logging.Current.Error($"Error stopping task {name}: {ex.Message}");
+            }
+        }
+        /// <summary>
+        /// Returns null because the WPF control below is the one used.
+        /// </summary>
+        public System.Windows.Forms.Control GetSettingsControl(PluginManager pluginManager) => (System.Windows.Forms.Control)null;
+
+        public System.Windows.Controls.Control GetWPFSettingsControl(PluginManager pluginManager)
+        {
+            // The control is built once and reused. It is its own DataContext so its bindings
+            // resolve against itself.
+            if (this._settingsControlWpf == null)
+            {
+                this._settingsControlWpf = new SettingsControl();
+                this._settingsControlWpf.AssemblyVersion = this.AssemblyVersion;
+                this._settingsControlWpf.DataContext = (object)this._settingsControlWpf;
+            }
+            return (System.Windows.Controls.Control)this._settingsControlWpf;
+        }
+
+        public void DataUpdate(PluginManager pluginManager, ref GameData data)
+        {
+            UpdateGameStateFlags(data);
+
+            if (ShouldReloadSessionStaticInfo())
+            {
+                _loadSessionStaticInfoFromWS = true;
+            }
+            // ── DATA UPDATE ───────────────────────────────────────────────
+            if (ShouldUpdateSessionData(data))
+            {
+                UpdateSessionData(pluginManager, data);
+            }
+
+            // ── WEATHER TIMER ─────────────────────────────────────────────
+            bool shouldRunWeather = _gameRunning && !_gamePaused && !_gameReplay && _curGame == GameName;
+
+            // The running flag mirrors the timer so Start and Stop are called only on a state
+            // change. Stopping does not depend on the Weather section.
+            if (shouldRunWeather && !_weatherTimerRunning && PluginSections.Weather)
+            {
+                _weatherTimer.Start();
+                _weatherTimerRunning = true;
+            }
+            else if (!shouldRunWeather && _weatherTimerRunning)
+            {
+                _weatherTimer.Stop();
+                _weatherTimerRunning = false;
+            }
+            if (shouldRunWeather && PluginSections.Weather)
+            {
+                // The session name defaults to RACE when there is no new data and is upper-cased
+                // so comparisons ignore case.
+                _currentSession = data.NewData?.SessionTypeName ?? "RACE";
+                _currentSession = _currentSession.ToUpperInvariant();
+                _lastSessionTimeLeft = data.NewData?.SessionTimeLeft ?? TimeSpan.Zero;
+                UpdateCurrentNode(_lastSessionTimeLeft);
+            }
+
+            if (data?.NewData != null)
+            {
+                UpdateCarTracking(data);
+                UpdateTrackTracking(data);
+            }
+
+            if (ShouldRefreshSimHubProperties())
+            {
+                SetPropertiesInSimhub(pluginManager);
             }
         }
 
-        private async Task InitializeWebSocket()
+        // ── HELPERS ───────────────────────────────────────────────────────
+        private void UpdateGameStateFlags(GameData data)
         {
-            // The connection waits three seconds, giving the game's socket service time to start.
-            await Task.Delay(3000);
+            _curGame = data.GameName;
+            _gameInMenu = data.GameInMenu;
+            _gameRunning = data.GameRunning;
+            _gamePaused = data.GamePaused;
+            _gameReplay = data.GameReplay;
 
-            try
+            // Session type is read from OldData and is "Unknown" until a frame exists.
+            _sessionTypeName = data.OldData?.SessionTypeName ?? "Unknown";
+        }
+
+        private bool ShouldReloadSessionStaticInfo()
+        {
+            // Static info is requested only while in the menu, and only once until the request
+            // flag is cleared again.
+            return _curGame == GameName && _gameRunning && _gameInMenu && !_loadSessionStaticInfoFromWS;
+        }
+
+        private bool ShouldUpdateSessionData(GameData data)
+        {
+            // OldData must be present because UpdateSessionData reads it without a null check.
+            return _curGame == GameName && _gameRunning && !_gameInMenu && !_gamePaused && !_gameReplay && !StopUpdate && data.OldData != null;
+        }
+
+        private bool ShouldRefreshSimHubProperties()
+        {
+            // This limits property pushes to one every 200 ms. This method only sets the flag and
+            // never clears it.
+            if ((DateTime.Now - _lastUpdate).TotalMilliseconds > 200)
             {
-                // The previous attempt's socket and token source are released before new ones
-                // are made.
-                _webSocket?.Dispose();
-                _wsCts?.Dispose();
-                _wsCts = new CancellationTokenSource();
-                _webSocket = new ClientWebSocket();
-                await _webSocket.ConnectAsync(new Uri("ws://localhost:6398/websocket/ui"), _wsCts.Token);
-                _wsConnected = true;
-
-                // Standings arrive only after subscribing to the LiveStandings topic on the open
-                // socket.
-                byte[] subscribeMsg = Encoding.UTF8.GetBytes("{\"messageType\":\"SUB\",\"topic\":\"LiveStandings\"}");
-                await _webSocket.SendAsync(new ArraySegment<byte>(subscribeMsg), WebSocketMessageType.Text, true, _wsCts.Token);
-
-                _wsTask = Task.Run(() => WebSocketListener(_wsCts.Token));
+                _needUpdateData = true;
+                _lastUpdate = DateTime.Now;
             }
-            catch
+            return _needUpdateData;
+        }
+
+        private void UpdateSessionData(PluginManager pluginManager, GameData data)
+        {
+            var oldData = data.OldData;
+            var newData = data.NewData;
+
+            _isInPit = oldData.IsInPit;
+            _carClass = oldData.CarClass;
+            _carModel = oldData.CarModel;
+            _carId = oldData.CarId;
+
+            if (PluginSections.Extended)
             {
-                _wsConnected = false;
-                if (_gameRunning && _curGame == GameName)
-                {
-                    // On failure it retries every ten seconds for as long as the game is running;
-                    // each retry awaits inside the previous call, so the call chain grows by one
-                    // per failed attempt.
-                    await Task.Delay(10000);
-                    await InitializeWebSocket();
-                }
+                _mFrontAntiSway = PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerNativeTelemetry.mFrontAntiSway");
+                _mRearAntiSway = PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerNativeTelemetry.mRearAntiSway");
+                UpdateAntisway();
+                _mMotorMap = PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerNativeTelemetry.mMotorMap");
+                UpdateMotormap();
+                _mMigration = PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerNativeTelemetry.mMigration");
+                UpdateBrakemig();
+
+                // Brake bias is shown without decimals, for example 56.4 becomes "56".
+                LMURepairAndRefuelData.VM_BRAKE_BALANCE = oldData.BrakeBias.ToString("0");
+                LMURepairAndRefuelData.VM_ANTILOCKBRAKESYSTEMMAP = oldData.ABSLevel;
+                LMURepairAndRefuelData.VM_TRACTIONCONTROLMAP = oldData.TCLevel;
+                LMURepairAndRefuelData.VM_TRACTIONCONTROLPOWERCUTMAP = ConvertToInt(PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerNativeTelemetry.mTCCut"));
+                LMURepairAndRefuelData.VM_TRACTIONCONTROLSLIPANGLEMAP = ConvertToInt(PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerNativeTelemetry.mTCSlip"));
             }
+
+            LMURepairAndRefuelData.FuelLiterPerLap = _fuelCons;
+            _bestLap = (float)oldData.BestLapTime.TotalSeconds;
+            float allTime = (float)oldData.AllTimeBest.TotalSeconds;
+            // The session best is 0 until a lap is set, so the all-time best stands in until then.
+            _bestLapTime = (_bestLap > 0f) ? _bestLap : allTime;
+            _sessionTimeLeftInSeconds = (float)oldData.SessionTimeLeft.TotalSeconds;
+            _shFuelConsumptionValue = _fuelCons;
+            // Rounded to 3 decimals, for example 121.23456 becomes 121.235.
+            _averageLapTime = Math.Round(UpdateAndGetAverageLapTime(data), 3);
+            // Laps left come from session time left divided by the average lap, then by the best
+            // lap, then 0 when neither is known. For example, 3600 s left at a 120 s average gives
+            // 30 laps.
+            _computedRemainLaps = _averageLapTime > 0.0
+            ? _sessionTimeLeftInSeconds / (float)_averageLapTime
+            : _bestLapTime > 0f
+                ? _sessionTimeLeftInSeconds / _bestLapTime
+                : 0f;
+            // For example, 30 laps at 2.5 per lap gives 75 needed until the end.
+            _fuelNeededUntilEnd = _computedRemainLaps * _shFuelConsumptionValue;
+            // The cast truncates, for example 90.7 becomes 90.
+            _maxFuel = (int)oldData.MaxFuel;
+            _currentFuel = (float)oldData.Fuel;
+
+            UpdatePitFlags(oldData, newData);
+
+            // The session change is tested before the lap change, so a reset always sees the
+            // current time left first.
+            if (IsSessionChanged(oldData, newData, data.SessionId))
+            {
+                ResetSessionData(data.SessionId, _sessionTimeLeftInSeconds);
+            }
+            if (IsNewLap(oldData, newData))
+            {
+                // The last lap time is the drop in session time left since the previous lap
+                // change, so it must be computed before the stamp is overwritten. For example, a
+                // stamp of 3600 and 3480 left now gives 120 s.
+                _lastLapTime = (float)(_sessionTimeStamp - _sessionTimeLeftInSeconds);
+                _sessionTimeStamp = _sessionTimeLeftInSeconds;
+                // The consumption flag and a countdown of 10 are raised only on a lap change.
+                _updateConsumptionFlag = true;
+                _updateConsumptionDelayCounter = 10;
+                _isLapValid = oldData.IsLapValid;
+                _lapInvalidated = oldData.LapInvalidated;
+            }
+        }
+
+        private void UpdatePitFlags(object oldData, object newData)
+        {
+            // IsInPit is compared as a number through dynamic dispatch: a drop means the car left
+            // the pit and a rise means it entered. This method only ever sets these flags to true.
+            if (((dynamic)oldData).IsInPit > ((dynamic)newData).IsInPit)
+                _outFromPitFlag = true;
+
+            if (((dynamic)oldData).IsInPit < ((dynamic)newData).IsInPit)
+                _inToPitFlag = true;
         }
     }
 }
