@@ -23,7 +23,7 @@ namespace Tests
             game.Host.Play(LmuGame.Frame(), 3);
 
             var names = game.Host.PluginManager.PropertyNames.ToList();
-            Assert.Equal(150, ButtonBindSettings.DataUpdateThreadTimeout);
+            Assert.Equal(150, DataUpdateSettings.DataUpdateThreadTimeout);
             Assert.Contains("LMU_TordeRaPlugin.Energy.VE.Current", names);
             Assert.Contains("LMU_TordeRaPlugin.Track.Corners", names);
             Assert.DoesNotContain(names, n => n.StartsWith("LMU_TordeRaPlugin.Weather") || n.StartsWith("LMU_TordeRaPlugin.Session."));

@@ -33,9 +33,9 @@ namespace TordeRa.lmuDataPlugin
     }
 
     /// <summary>
-    /// Despite the class name, this holds only the data update interval.
+    /// The interval of the worker that polls the game's data.
     /// </summary>
-    public static class ButtonBindSettings
+    public static class DataUpdateSettings
     {
         // Timeout for the thread in milliseconds
         public static int DataUpdateThreadTimeout { get; set; } = 300;  // Default 300 ms

@@ -47,9 +47,9 @@ namespace TordeRa.lmuDataPlugin
                 : neededEnergy > currentVEPercent ? neededEnergy : 0.0;
 
             // One extra lap of energy on top of the protected need, giving the safe refill figure.
-            var starteconomyNeededEnergy = protectNeededEnergy + estimatedFuelconsflat;
+            var safeNeededEnergy = protectNeededEnergy + estimatedFuelconsflat;
             // Laps the current energy will last. Example: 70.0 / 3.5 = 20.0 laps.
-            double virtualenergyToRefillFromPercent = estimatedFuelconsflat > 0 ? currentVEPercent / estimatedFuelconsflat : 0;
+            double virtualEnergyRemainLaps = estimatedFuelconsflat > 0 ? currentVEPercent / estimatedFuelconsflat : 0;
 
 
             // The energy refill is turned into fuel by counting laps of energy and multiplying by
@@ -57,7 +57,7 @@ namespace TordeRa.lmuDataPlugin
             double refillFuel = (estimatedFuelconsflat > 0 ? (protectNeededEnergy / estimatedFuelconsflat) : 0) * _shFuelConsumptionValue;
             double refillFuel_safe = refillFuel + _shFuelConsumptionValue;
             // Used for the LMP2/GT2 safe value: fuel to the end plus one lap of fuel.
-            float _refillFuel = (float)(_fuelNeededUntilEnd) + _shFuelConsumptionValue;
+            float fuelUntilEnd_safe = _fuelNeededUntilEnd + _shFuelConsumptionValue;
 
             // Update battery info
             int maxBattery = JsonObject.GetValue<int>(fuelInfo, "maxBattery", 0);
@@ -96,7 +96,7 @@ namespace TordeRa.lmuDataPlugin
                 else if (_carClass.Contains("LMP2") || _carClass.Contains("GT2"))
                 {
                     LMURepairAndRefuelData.FueltoRefill = needsFuel ? (float)Math.Round(Math.Min(_fuelNeededUntilEnd, _maxFuel), 1) : 0;
-                    LMURepairAndRefuelData.FueltoRefill_safe = needsFuel ? (float)Math.Round(Math.Min(_refillFuel, _maxFuel), 1) : 0;
+                    LMURepairAndRefuelData.FueltoRefill_safe = needsFuel ? (float)Math.Round(Math.Min(fuelUntilEnd_safe, _maxFuel), 1) : 0;
 
                 }
                 else
@@ -119,12 +119,12 @@ namespace TordeRa.lmuDataPlugin
                 LMURepairAndRefuelData.MaxVirtualEnergy = maxVE;
                 LMURepairAndRefuelData.CurrentVirtualEnergy = currentVE;
                 LMURepairAndRefuelData.VirtualEnergy = currentVEPercent;
-                LMURepairAndRefuelData.VirtualEnergyRemainLaps = (float)Math.Round(virtualenergyToRefillFromPercent, 1);
+                LMURepairAndRefuelData.VirtualEnergyRemainLaps = (float)Math.Round(virtualEnergyRemainLaps, 1);
                 LMURepairAndRefuelData.VirtualEnergyNeededUntilEnd = (float)Math.Round(neededEnergy, 0);
                 // Refill stays 0 when current energy covers the need. The min with 100 keeps the
                 // result within one tank.
                 LMURepairAndRefuelData.VirtualEnergytoRefill = currentVEPercent >= neededEnergy ? 0 : (float)Math.Round(Math.Min(protectNeededEnergy, 100), 0);
-                LMURepairAndRefuelData.VirtualEnergytoRefill_safe = currentVEPercent >= neededEnergy ? 0 : (float)Math.Round(Math.Min(starteconomyNeededEnergy, 100), 0);
+                LMURepairAndRefuelData.VirtualEnergytoRefill_safe = currentVEPercent >= neededEnergy ? 0 : (float)Math.Round(Math.Min(safeNeededEnergy, 100), 0);
 
 
                 if (_clearEnergyConsumptions.Any() && _lapTimes.Any() && maxVE >0)
@@ -274,10 +274,10 @@ namespace TordeRa.lmuDataPlugin
         {
             if (pitMenu == null || pitMenu.Count == 0) return 0;
 
-            foreach (var pm in (JArray)pitMenu)
+            foreach (var pm in pitMenu)
             {
-                int ittenId = JsonObject.GetValue<int>(pm as JObject, "PMC Value", -1);
-                if (ittenId == pmcValue)
+                int itemId = JsonObject.GetValue<int>(pm as JObject, "PMC Value", -1);
+                if (itemId == pmcValue)
                 {
                     object settingObj = JsonObject.GetValue<object>(pm as JObject, "currentSetting", null);
                     if (settingObj != null && float.TryParse(settingObj.ToString(),NumberStyles.Float,CultureInfo.InvariantCulture, out float val))
@@ -538,7 +538,7 @@ namespace TordeRa.lmuDataPlugin
         /// </summary>
         private bool IsSessionOrTrackChanged(string sessionId, string carId, string trackId, int completedLaps) =>
             _lapCache.LastSessionId != sessionId ||
-            _lapCache.LastcarId != carId ||
+            _lapCache.LastCarId != carId ||
             _lapCache.LastTrackId != trackId ||
             completedLaps == 0 ;
 
@@ -550,7 +550,7 @@ namespace TordeRa.lmuDataPlugin
             _lapCache.LastLapTime = -1;
             _lapCache.LastSessionId = sessionId;
             _lapCache.LastCarModel = _carModel;
-            _lapCache.LastcarId = carId;
+            _lapCache.LastCarId = carId;
             _lapCache.LastTrackId = trackId;
 
 

@@ -310,19 +310,19 @@ namespace TordeRa.lmuDataPlugin
             LMURepairAndRefuelData.PassStopAndGoValue = GetPMCValue(_pitMenuJSONData, PitMenuCategory.StopAndGo);
             LMURepairAndRefuelData.RepairDamage = GetPMCText(_pitMenuJSONData, PitMenuCategory.RepairState, "Unknown");
 
-            string utils = GetPMCText(_pitMenuJSONData, PitMenuCategory.Fuel, "1.0");
+            string fuelText = GetPMCText(_pitMenuJSONData, PitMenuCategory.Fuel, "1.0");
             // An entry mentioning laps is kept as text and the ratio is zeroed. Any other text is
             // read as a plain ratio, and unparsable text gives 1. With no fuel entry the default
             // "1.0" also gives a ratio of 1.
-            if (utils.Contains("laps"))
+            if (fuelText.Contains("laps"))
             {
-                LMURepairAndRefuelData.PitMenuFuel = utils;
+                LMURepairAndRefuelData.PitMenuFuel = fuelText;
                 LMURepairAndRefuelData.FuelRatio = 0f;
             }
             else
             {
                 LMURepairAndRefuelData.PitMenuFuel = "0";
-                LMURepairAndRefuelData.FuelRatio = float.TryParse(utils, NumberStyles.Float, CultureInfo.InvariantCulture, out float fr) ? fr : 1f;
+                LMURepairAndRefuelData.FuelRatio = float.TryParse(fuelText, NumberStyles.Float, CultureInfo.InvariantCulture, out float fr) ? fr : 1f;
             }
 
             LMURepairAndRefuelData.PitMVirtualEnergy = GetPMCValue(_pitMenuJSONData, PitMenuCategory.Energy);

@@ -234,7 +234,7 @@ namespace TordeRa.lmuDataPlugin
                     }
                     // The polling interval comes from the settings and is cancellable, so shutdown
                     // does not wait a full interval.
-                    await Task.Delay(ButtonBindSettings.DataUpdateThreadTimeout, _ctsJsonData.Token);
+                    await Task.Delay(DataUpdateSettings.DataUpdateThreadTimeout, _ctsJsonData.Token);
                 }
             }
             catch (TaskCanceledException) { SimHub.Logging.Current.Info("Lmu_GetJSonDataThread canceled."); }

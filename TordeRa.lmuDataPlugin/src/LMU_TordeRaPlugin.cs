@@ -149,7 +149,7 @@ namespace TordeRa.lmuDataPlugin
             InitializeWeatherProperties();
 
             AddPropertyToSimHUB(pluginManager);
-            SimHub.Logging.Current.Info((object)("[TordeRa Fusion] Initialized. Version: " + this.AssemblyVersion));
+            SimHub.Logging.Current.Info("[TordeRa Fusion] Initialized. Version: " + this.AssemblyVersion);
         }
 
         private void LoadConfiguration()
@@ -157,13 +157,13 @@ namespace TordeRa.lmuDataPlugin
             // With no file, only the timeout is reset and the sections keep their current values.
             if (!File.Exists(LMURepairAndRefuelData.Path))
             {
-                ButtonBindSettings.DataUpdateThreadTimeout = 300;
+                DataUpdateSettings.DataUpdateThreadTimeout = 300;
                 return;
             }
             try
             {
                 JObject config = JObject.Parse(File.ReadAllText(LMURepairAndRefuelData.Path));
-                ButtonBindSettings.DataUpdateThreadTimeout = JsonObject.GetValue<int>(config, "DataUpdateThreadTimeout", 300);
+                DataUpdateSettings.DataUpdateThreadTimeout = JsonObject.GetValue<int>(config, "DataUpdateThreadTimeout", 300);
 
                 // A missing key leaves the section switched on.
                 PluginSections.Energy = config["Section_Energy"]?.Value<bool>() ?? true;
@@ -184,10 +184,10 @@ namespace TordeRa.lmuDataPlugin
             }
             catch (Exception ex)
             {
-                SimHub.Logging.Current.Error((object)("LoadConfiguration: " + ex.Message));
+                SimHub.Logging.Current.Error("LoadConfiguration: " + ex.Message);
                 // Sections assigned before the failing read keep their new values; only the
                 // timeout is reset.
-                ButtonBindSettings.DataUpdateThreadTimeout = 300;
+                DataUpdateSettings.DataUpdateThreadTimeout = 300;
             }
         }
 
@@ -210,7 +210,7 @@ namespace TordeRa.lmuDataPlugin
             }
             catch (Exception ex)
             {
-                SimHub.Logging.Current.Error((object)("Error starting task " + name + ": " + ex.Message));
+                SimHub.Logging.Current.Error("Error starting task " + name + ": " + ex.Message);
             }
         }
 
@@ -249,7 +249,7 @@ namespace TordeRa.lmuDataPlugin
             // The client is disposed last, after the tasks that use it have been given time to
             // stop.
             _httpClient?.Dispose();
-            SimHub.Logging.Current.Info((object)"[TordeRa Fusion] Plugin stopped.");
+            SimHub.Logging.Current.Info("[TordeRa Fusion] Plugin stopped.");
         }
         private async Task SafeWaitAsync(Task t, string name)
         {
@@ -269,7 +269,7 @@ namespace TordeRa.lmuDataPlugin
         /// <summary>
         /// Returns null because the WPF control below is the one used.
         /// </summary>
-        public System.Windows.Forms.Control GetSettingsControl(PluginManager pluginManager) => (System.Windows.Forms.Control)null;
+        public System.Windows.Forms.Control GetSettingsControl(PluginManager pluginManager) => null;
 
         public System.Windows.Controls.Control GetWPFSettingsControl(PluginManager pluginManager)
         {
@@ -279,9 +279,9 @@ namespace TordeRa.lmuDataPlugin
             {
                 this._settingsControlWpf = new SettingsControl();
                 this._settingsControlWpf.AssemblyVersion = this.AssemblyVersion;
-                this._settingsControlWpf.DataContext = (object)this._settingsControlWpf;
+                this._settingsControlWpf.DataContext = this._settingsControlWpf;
             }
-            return (System.Windows.Controls.Control)this._settingsControlWpf;
+            return this._settingsControlWpf;
         }
 
         public void DataUpdate(PluginManager pluginManager, ref GameData data)

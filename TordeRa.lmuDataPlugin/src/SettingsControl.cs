@@ -68,7 +68,7 @@ namespace TordeRa.lmuDataPlugin
             // This assignment fires DataUpdateThreadTimeout_ValueChanged, which saves the settings
             // file. LoadSettings must run first so that save writes the loaded sections and not
             // the initial ones.
-            DataUpdateThreadTimeout.Value = ButtonBindSettings.DataUpdateThreadTimeout;
+            DataUpdateThreadTimeout.Value = DataUpdateSettings.DataUpdateThreadTimeout;
             ChkEnergy.IsChecked        = PluginSections.Energy;
             ChkExtended.IsChecked      = PluginSections.Extended;
             ChkGameInfos.IsChecked     = PluginSections.GameInfos;
@@ -105,7 +105,7 @@ namespace TordeRa.lmuDataPlugin
             if (DataUpdateThreadTimeout.Value.HasValue)
             {
                 // The cast truncates the fraction, e.g. 250.9 becomes 250.
-                ButtonBindSettings.DataUpdateThreadTimeout = (int)DataUpdateThreadTimeout.Value.Value;
+                DataUpdateSettings.DataUpdateThreadTimeout = (int)DataUpdateThreadTimeout.Value.Value;
                 SaveSettings();
             }
         }
@@ -356,7 +356,7 @@ namespace TordeRa.lmuDataPlugin
                     JObject j = JObject.Parse(File.ReadAllText(LMURepairAndRefuelData.Path));
                     // If the file exists but has no timeout key (or it is null), the default is
                     // 300. A missing or unreadable file gives 200 instead.
-                    ButtonBindSettings.DataUpdateThreadTimeout = j["DataUpdateThreadTimeout"]?.ToObject<int?>() ?? 300;
+                    DataUpdateSettings.DataUpdateThreadTimeout = j["DataUpdateThreadTimeout"]?.ToObject<int?>() ?? 300;
                     // Each missing section key defaults to enabled. When the file doesn't exist,
                     // PluginSections is left as it was.
                     PluginSections.Energy       = j["Section_Energy"]?.Value<bool>()       ?? true;
@@ -377,7 +377,7 @@ namespace TordeRa.lmuDataPlugin
                 }
                 else
                 {
-                    ButtonBindSettings.DataUpdateThreadTimeout = 200;
+                    DataUpdateSettings.DataUpdateThreadTimeout = 200;
                 }
             }
             catch (Exception ex)
@@ -385,7 +385,7 @@ namespace TordeRa.lmuDataPlugin
                 // Sections assigned before the exception keep their new values; only the timeout
                 // is reset.
                 SimHub.Logging.Current.Error("LoadSettings: " + ex);
-                ButtonBindSettings.DataUpdateThreadTimeout = 200;
+                DataUpdateSettings.DataUpdateThreadTimeout = 200;
             }
         }
 
@@ -396,7 +396,7 @@ namespace TordeRa.lmuDataPlugin
         private void SaveSettings()
         {
             JObject j = new JObject {
-                ["DataUpdateThreadTimeout"] = ButtonBindSettings.DataUpdateThreadTimeout,
+                ["DataUpdateThreadTimeout"] = DataUpdateSettings.DataUpdateThreadTimeout,
                 ["Section_Energy"]          = PluginSections.Energy,
                 ["Section_Extended"]        = PluginSections.Extended,
                 ["Section_GameInfos"]       = PluginSections.GameInfos,
@@ -437,7 +437,7 @@ namespace TordeRa.lmuDataPlugin
 
         private void PopulatePropertiesTable()
         {
-            // Mirrors DataPlugin.cs AddProperty() calls — update alongside those.
+            // Mirrors the keys of GetSimHubProperties — update alongside those.
             _allRows = new List<PropertyRow>
             {
                 // Energy section

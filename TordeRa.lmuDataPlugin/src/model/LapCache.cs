@@ -12,7 +12,7 @@ namespace TordeRa.lmuDataPlugin.model
         public float LastLapTime { get; set; } = -1;
         public string LastSessionId { get; set; }
         public string LastCarModel { get; set; }
-        public string LastcarId { get; set; }
+        public string LastCarId { get; set; }
         public string LastTrackId { get; set; }
     }
 }

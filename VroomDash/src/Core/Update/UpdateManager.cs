@@ -156,8 +156,7 @@ namespace VroomDash.Core.Update
             if (string.Equals(known.Type, "plugin", StringComparison.OrdinalIgnoreCase))
                 return GetPluginDllVersion(known.Name);
 
-            var dashOrJs = known;
-            _localVersions.TryGetValue(dashOrJs.Name.Split('.')[0], out var version);
+            _localVersions.TryGetValue(known.Name.Split('.')[0], out var version);
             return version;
         }
         private string GetPluginDllVersion(string dllName)
