@@ -365,9 +365,7 @@ namespace TordeRa.lmuDataPlugin
             }
 
             bar = (float)Math.Round(kPa / 100.0, 2);
-
-            const double KPA_TO_PSI = 0.14503773773020923;
-            psi = (float)Math.Round(kPa * KPA_TO_PSI, 2);
+            psi = (float)Math.Round(kPa * LMUConstants.PsiConvert, 2);
         }
 
         private void SetTyreCompoundAndChange(List<JToken> wheels, JArray pitMenu, string carClass, string trackName)
@@ -379,7 +377,7 @@ namespace TordeRa.lmuDataPlugin
 
             string[] map = GetTyreMappings(carClass, trackName);
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < LMUConstants.TYRE_COUNT; i++)
             {
                 // Missing wheels are reported as Unknown, so all four corners are always written.
                 if (i >= wheels.Count || wheels[i] == null)

@@ -363,7 +363,7 @@ namespace TordeRa.lmuDataPlugin
 
             // With fewer than four wheel entries, every tyre value and optimal temperature keeps
             // its previous value.
-            if (wheelInfo == null || wheelInfo.Count < 4)
+            if (wheelInfo == null || wheelInfo.Count < LMUConstants.TYRE_COUNT)
             {
                 return;
             }
@@ -390,10 +390,10 @@ namespace TordeRa.lmuDataPlugin
 
             // Each wheel's raw value is treated as kPa here and on the Bar lines. For example, 250
             // gives 250 / 100 = 2.5 bar and 250 × 0.1450377 ≈ 36.26 psi.
-            LMURepairAndRefuelData.FL_TyrePressure_Psi = (float)Math.Round(psiFL * 0.14503773773020923, 2);
-            LMURepairAndRefuelData.FR_TyrePressure_Psi = (float)Math.Round(psiFR * 0.14503773773020923, 2);
-            LMURepairAndRefuelData.RL_TyrePressure_Psi = (float)Math.Round(psiRL * 0.14503773773020923, 2);
-            LMURepairAndRefuelData.RR_TyrePressure_Psi = (float)Math.Round(psiRR * 0.14503773773020923, 2);
+            LMURepairAndRefuelData.FL_TyrePressure_Psi = (float)Math.Round(psiFL * LMUConstants.PsiConvert, 2);
+            LMURepairAndRefuelData.FR_TyrePressure_Psi = (float)Math.Round(psiFR * LMUConstants.PsiConvert, 2);
+            LMURepairAndRefuelData.RL_TyrePressure_Psi = (float)Math.Round(psiRL * LMUConstants.PsiConvert, 2);
+            LMURepairAndRefuelData.RR_TyrePressure_Psi = (float)Math.Round(psiRR * LMUConstants.PsiConvert, 2);
 
             JArray compounds = JsonObject.GetArray(JsonObject.GetObject(tireManagement, "optimalCompoundConditions"), "compounds");
 

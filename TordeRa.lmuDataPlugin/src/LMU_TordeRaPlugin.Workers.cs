@@ -57,7 +57,7 @@ namespace TordeRa.lmuDataPlugin
         {
             // While fewer than five entries exist, values are appended and index tracks the last
             // one, so an empty list starts at index 0.
-            if (list.Count < 5)
+            if (list.Count < LMUConstants.HISTORY_SIZE)
             {
                 list.Add(value);
                 index = list.Count - 1;
@@ -66,7 +66,7 @@ namespace TordeRa.lmuDataPlugin
             {
                 // Once full, the list holds the last five values and index points at the newest,
                 // wrapping from 4 back to 0.
-                index = (index + 1) % 5;
+                index = (index + 1) % LMUConstants.HISTORY_SIZE;
                 list[index] = value;
             }
         }

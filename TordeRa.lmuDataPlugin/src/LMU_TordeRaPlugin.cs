@@ -137,7 +137,7 @@ namespace TordeRa.lmuDataPlugin
 
             // The timer is only created here. DataUpdate starts and stops it as the game state
             // changes.
-            _weatherTimer = new System.Timers.Timer(1000);
+            _weatherTimer = new System.Timers.Timer(TimerIntervalMs);
             // System.Timers.Timer raises Elapsed every second on the thread pool without waiting
             // for the awaited fetch, so a fetch slower than a second overlaps the next one.
             _weatherTimer.Elapsed += async (s, e) =>

@@ -511,7 +511,7 @@ namespace TordeRa.lmuDataPlugin
             };
             // This total is a fixed figure. Each row groups several properties, so _allRows.Count
             // is much smaller.
-            TxtTotalCount.Text = "277 properties";
+            TxtTotalCount.Text = $"{PluginSections.TotalPropertyCount} properties";
             // The full list is shown initially. OnSearchChanged later swaps in filtered copies but
             // never changes _allRows.
             PropertiesGrid.ItemsSource = _allRows;

@@ -378,7 +378,7 @@ namespace VroomDash.Core
 
                     // Fills LEDs 1 to 16 only, matching the 17-slot array whose slot 0 stays
                     // unused.
-                    for (int i = 1; i <= 16; i++)
+                    for (int i = 1; i <= CarLedConfig.MaxLeds; i++)
                         _ledRpms[i] = _currentLedConfig.GetRpm(i, gear);
                 }
             }
